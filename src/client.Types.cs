@@ -103,4 +103,4 @@ public static class PathGuard
     public static void OutsideClient(string root, string path) { var a = Path.GetFullPath(path); if (a.Equals(root, StringComparison.OrdinalIgnoreCase) || a.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) throw new LauncherException("Лаунчер и его настройки должны находиться вне папки клиента."); }
 }
 public enum CommitPhase { OldMoved, NewMoved }
-public interface IArtifactSource { Task DownloadAsync(ClientManifest manifest, string destination, IProgress<TransferProgress> progress, CancellationToken token); }
+public interface IArtifactSource { Task DownloadAsync(ClientManifest manifest, string destination, IProgress<TransferProgress>? progress, CancellationToken token); }
