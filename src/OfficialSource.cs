@@ -35,7 +35,7 @@ public sealed class OfficialSource : IArtifactSource, IDisposable
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
-        using var response = await client.GetAsync("https://game-server.example/launcher/client-manifest.json",
+        using var response = await client.GetAsync(Origins.ManifestUrl,
             HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         response.EnsureSuccessStatusCode();
         // A declared length over 32 MiB (33,554,432 bytes) fails before the body is read; a
