@@ -15,21 +15,19 @@ sealed class TestClient
     public string Settings => Path.Combine(Parent, "Settings");
     public string Journal => Path.Combine(Parent, ".Client.origins-transaction.json");
 
-    public static Dictionary<string, string> Files(string version) => new()
-    {
-        ["Bin/Nksp.exe"] = "exe " + version,
-        ["Data/Etc/Player0.plr"] = "player " + version,
-        ["Data/Map.dat"] = "map " + version
-    };
-
     public static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
     /// <summary>
-    /// Writes the zip of the given files and returns the manifest that describes it.
+    /// Writes the zip of a small client of this version and returns the manifest that describes it.
     /// </summary>
-    public (ZipSource Source, ClientManifest Manifest) Package(string version, Dictionary<string, string>? files = null)
+    public (ZipSource Source, ClientManifest Manifest) Package(string version)
     {
-        files ??= Files(version);
+        var files = new Dictionary<string, string>
+        {
+            ["Bin/Nksp.exe"] = "exe " + version,
+            ["Data/Etc/Player0.plr"] = "player " + version,
+            ["Data/Map.dat"] = "map " + version
+        };
         Directory.CreateDirectory(Parent);
         var zip = Path.Combine(Parent, version + ".zip");
         using (var archive = new ZipArchive(File.Create(zip), ZipArchiveMode.Create))

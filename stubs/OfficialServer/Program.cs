@@ -13,15 +13,17 @@ var zip = new MemoryStream();
 ZipFile.CreateFromDirectory(folder, zip);
 var archive = zip.ToArray();
 var name = "client-" + version + ".zip";
-var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-    .Select(file => new ClientFile(Path.GetRelativePath(folder, file).Replace('\\', '/'), new FileInfo(file).Length, Sha256(File.ReadAllBytes(file))))
+// The file list is read back from the zip itself, so the manifest describes exactly what is served.
+using var packed = new ZipArchive(new MemoryStream(archive));
+var files = packed.Entries.Where(entry => !entry.FullName.EndsWith('/'))
+    .Select(entry => { using var content = entry.Open(); return new ClientFile(entry.FullName, entry.Length, Sha256(content)); })
     .ToList();
 var manifest = new ClientManifest(1, Origins.ProjectId, version, "https://client-downloads.example/downloads/" + name,
-    Sha256(archive), archive.Length, files);
+    Sha256(new MemoryStream(archive)), archive.Length, files);
 
 var app = WebApplication.Create(args[2..]);
 app.MapGet("/launcher/client-manifest.json", () => Results.Json(manifest, Origins.Json));
 app.MapGet("/downloads/" + name, () => Results.Bytes(archive, "application/zip"));
 app.Run();
 
-static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+static string Sha256(Stream data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
