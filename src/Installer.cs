@@ -28,7 +28,7 @@ public sealed class Installer
     /// Deletes only a folder that carries the project marker. Every nested entry must pass
     /// NoReparse before the recursive delete runs.
     /// </summary>
-    static void CleanupWork(string work){PathGuard.NoReparse(work);var marker=System.IO.Path.Combine(work,".origins-work");PathGuard.NoReparse(marker);if(!Directory.Exists(work)||!File.Exists(marker)||File.ReadAllText(marker)!="lastchaos-origins-classic2009")return;var stack=new Stack<string>();stack.Push(work);while(stack.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(stack.Pop()))
+    static void CleanupWork(string work){PathGuard.NoReparse(work);var marker=System.IO.Path.Combine(work,".origins-work");PathGuard.NoReparse(marker);if(!Directory.Exists(work)||!File.Exists(marker)||File.ReadAllText(marker)!=Origins.ProjectId)return;var stack=new Stack<string>();stack.Push(work);while(stack.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(stack.Pop()))
     {
         PathGuard.NoReparse(item);
         if(Directory.Exists(item))stack.Push(item);
@@ -93,7 +93,7 @@ public sealed class Installer
         // lost.
         if(Directory.Exists(work)||Directory.Exists(backup))throw new LauncherException("Конфликт временной папки. Повтори установку.");
         // Without this marker, CleanupWork refuses to delete the folder.
-        Directory.CreateDirectory(work);File.WriteAllText(System.IO.Path.Combine(work,".origins-work"),("lastchaos-origins-classic2009"));
+        Directory.CreateDirectory(work);File.WriteAllText(System.IO.Path.Combine(work,".origins-work"),Origins.ProjectId);
         bool journalWritten=false;bool oldMoved=false,newMoved=false,completed=false;
         try
         {

@@ -16,7 +16,7 @@ public sealed record ClientManifest(int FormatVersion, string ProjectId, string 
 {
     public void Validate()
     {
-        if (FormatVersion != 1 || ProjectId != "lastchaos-origins-classic2009") throw new LauncherException("Манифест относится к другому проекту или формату.");
+        if (FormatVersion != 1 || ProjectId != Origins.ProjectId) throw new LauncherException("Манифест относится к другому проекту или формату.");
         if (string.IsNullOrWhiteSpace(Version) || !Regex.IsMatch(Version, "^[A-Za-z0-9._-]{1,64}$")) throw new LauncherException("Некорректная версия клиента.");
         ValidateUrl(DownloadUrl);
         if (!HashValid(Sha256) || Size is < 1 or > 21474836480L) throw new LauncherException("Некорректный размер или SHA-256 архива.");
@@ -45,7 +45,7 @@ public sealed record InstalledClient(string ProjectId, string InstallationId, st
     /// <summary>
     /// The stored file list must pass the same path, size and hash rules as a download manifest.
     /// </summary>
-    public void Validate() { if (ProjectId != "lastchaos-origins-classic2009" || !Guid.TryParseExact(InstallationId, "N", out _) || !ClientManifest.HashValid(ArchiveSha256)) throw new LauncherException("Маркер папки Origins повреждён."); new ClientManifest(1, ProjectId, Version, "https://client-downloads.example/downloads/installed.zip", ArchiveSha256, 1, Files).Validate(); }
+    public void Validate() { if (ProjectId != Origins.ProjectId || !Guid.TryParseExact(InstallationId, "N", out _) || !ClientManifest.HashValid(ArchiveSha256)) throw new LauncherException("Маркер папки Origins повреждён."); new ClientManifest(1, ProjectId, Version, "https://client-downloads.example/downloads/installed.zip", ArchiveSha256, 1, Files).Validate(); }
 }
 public sealed record TransferProgress(string Stage, double Percent, string Detail, bool CanCancel = true);
 public sealed record VerificationResult(int Checked, IReadOnlyList<string> Damaged, IReadOnlyList<string>? CustomizedSettings = null) { public bool Valid => Damaged.Count == 0; }
@@ -88,7 +88,7 @@ public static class PathGuard
     public static InstalledClient? ReadInstalled(string root)
     {
         root = Root(root, 512); if (!Directory.Exists(root)) return null;
-        var marker = Path.Combine(root, ".origins-client.json"); NoReparse(marker);
+        var marker = Path.Combine(root, Origins.Marker); NoReparse(marker);
         // A non-empty folder with no marker is refused, so files are never mixed into another
         // client's folder.
         if (!File.Exists(marker)) { if (Directory.EnumerateFileSystemEntries(root).Any()) throw new LauncherException("Папка не пуста и не принадлежит Origins. Выбери новую пустую папку — другой клиент изменён не будет."); return null; }
