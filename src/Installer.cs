@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace OriginsLauncher.Core;
@@ -18,17 +19,17 @@ public sealed class Installer
     /// Hidden name in root's parent folder, so the work and backup folders stay on root's volume.
     /// Example: C:\Games\Client with "lock" gives C:\Games\.Client.origins-lock.
     /// </summary>
-    static string Sibling(string root,string suffix)=>System.IO.Path.Combine(System.IO.Path.GetDirectoryName(root)!,"."+System.IO.Path.GetFileName(root)+".origins-"+suffix);
+    static string Sibling(string root,string suffix)=>Path.Combine(Path.GetDirectoryName(root)!,"."+Path.GetFileName(root)+".origins-"+suffix);
     /// <summary>
     /// FileShare.None makes the lock exclusive. A second launcher on the same root gets an
     /// IOException here, and it is reported as a busy folder.
     /// </summary>
-    static FileStream Lease(string root){Directory.CreateDirectory(System.IO.Path.GetDirectoryName(root)!);var file=Sibling(root,"lock");PathGuard.NoReparse(file);try{return new FileStream(file,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){throw new LauncherException("Эта папка уже обрабатывается другим лаунчером. Дождись завершения.");}}
+    static FileStream Lease(string root){Directory.CreateDirectory(Path.GetDirectoryName(root)!);var file=Sibling(root,"lock");PathGuard.NoReparse(file);try{return new FileStream(file,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){throw new LauncherException("Эта папка уже обрабатывается другим лаунчером. Дождись завершения.");}}
     /// <summary>
     /// Deletes only a folder that carries the project marker. Every nested entry must pass
     /// NoReparse before the recursive delete runs.
     /// </summary>
-    static void CleanupWork(string work){PathGuard.NoReparse(work);var marker=System.IO.Path.Combine(work,".origins-work");PathGuard.NoReparse(marker);if(!Directory.Exists(work)||!File.Exists(marker)||File.ReadAllText(marker)!=Origins.ProjectId)return;var stack=new Stack<string>();stack.Push(work);while(stack.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(stack.Pop()))
+    static void CleanupWork(string work){PathGuard.NoReparse(work);var marker=Path.Combine(work,".origins-work");PathGuard.NoReparse(marker);if(!Directory.Exists(work)||!File.Exists(marker)||File.ReadAllText(marker)!=Origins.ProjectId)return;var stack=new Stack<string>();stack.Push(work);while(stack.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(stack.Pop()))
     {
         PathGuard.NoReparse(item);
         if(Directory.Exists(item))stack.Push(item);
@@ -83,17 +84,17 @@ public sealed class Installer
         // Archive plus unpacked files plus 256 MiB of slack. A 1 GiB archive holding 2 GiB of
         // files needs 3.25 GiB. checked throws on overflow.
         long need=checked(manifest.Size+manifest.Files.Sum(x=>x.Size)+268_435_456);
-        var free=new DriveInfo(System.IO.Path.GetPathRoot(root)!);
+        var free=new DriveInfo(Path.GetPathRoot(root)!);
         if(free.AvailableFreeSpace<need)throw new LauncherException($"Для подготовки клиента нужно свободно не менее {need/1_073_741_824.0:F1} ГБ. Прежний клиент также сохраняется.");
         var id=Guid.NewGuid().ToString("N");
         var work=Sibling(root,"work-"+id);
         var backup=Sibling(root,"backup-"+id);
-        var stage=System.IO.Path.Combine(work,"payload");var archive=System.IO.Path.Combine(work,"download.zip");
+        var stage=Path.Combine(work,"payload");var archive=Path.Combine(work,"download.zip");
         // The backup folder is created only by a move. An existing one would be overwritten or
         // lost.
         if(Directory.Exists(work)||Directory.Exists(backup))throw new LauncherException("Конфликт временной папки. Повтори установку.");
         // Without this marker, CleanupWork refuses to delete the folder.
-        Directory.CreateDirectory(work);File.WriteAllText(System.IO.Path.Combine(work,".origins-work"),Origins.ProjectId);
+        Directory.CreateDirectory(work);File.WriteAllText(Path.Combine(work,".origins-work"),Origins.ProjectId);
         bool journalWritten=false;bool oldMoved=false,newMoved=false,completed=false;
         try
         {
@@ -105,7 +106,7 @@ public sealed class Installer
             Directory.CreateDirectory(stage);
             await ExtractAsync(archive,stage,manifest,progress,token);
             var installed=new InstalledClient(Origins.ProjectId,id,manifest.Version,manifest.Sha256,DateTimeOffset.UtcNow,manifest.Files);
-            WriteJson(System.IO.Path.Combine(stage,Origins.Marker),installed);
+            WriteJson(Path.Combine(stage,Origins.Marker),installed);
             token.ThrowIfCancellationRequested();
             // Root is re-checked after the long download. Nothing has been moved yet, so stopping
             // here leaves the client untouched.
@@ -187,10 +188,10 @@ public sealed class Installer
         {
             if(entry.FullName.EndsWith('/'))continue;
             token.ThrowIfCancellationRequested();
-            var file=expected[entry.FullName];var target=PathGuard.Child(stage,file.Path);Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+            var file=expected[entry.FullName];var target=PathGuard.Child(stage,file.Path);Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // CreateNew fails rather than overwrite an existing file in stage.
             await using var input=entry.Open();await using var output=new FileStream(target,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,true);
-            using var hash=System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+            using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long bytes=0;
             while(true)
             {
